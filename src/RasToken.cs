@@ -118,6 +118,15 @@ namespace RobotStudio.Services.RapidSync
         }
 
         /// <summary>
+        /// Creates a token of a type, with no user data
+        /// </summary>
+        /// <param name="type"></param>
+        public RasToken(TokenType type)
+            : this(type, null)
+        {
+        }
+
+        /// <summary>
         /// Helper constructor
         /// </summary>
         /// <param name="type"></param>

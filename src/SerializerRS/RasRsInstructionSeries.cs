@@ -189,7 +189,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             // chosen by the type of the first token.
             newSentence.GetInstructionNameTokenData(out tokType,out instructionName);
 
-            if (newSentence.Tokens[0].Type == RasToken.TokenType.Instruction)
+            if (newSentence.Tokens[0].Type == RasToken.TokenType.PathInstruction)
             {
                 RsInstructionDescription instrDescription;
                 // An unknown instruction name leaves the description null and returns null, so
@@ -311,7 +311,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             {
                 // Every argument token must have a known argument type, or the whole sentence is
                 // rejected.
-                if (newArgToken.ArgType == RasToken.ArgumentType.atNotSet)
+                if (newArgToken.ArgType == RasToken.ArgumentType.atNotApplicable)
                 {
                     throw new ArgumentException("Invalid token argument type");
                 }
@@ -377,7 +377,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             // Loop through all tokens in new sentence that are NOT the instruction name!
             foreach (RasToken newArgToken in newSentence.Tokens.Skip(1))
             {
-                if (newArgToken.ArgType == RasToken.ArgumentType.atNotSet)
+                if (newArgToken.ArgType == RasToken.ArgumentType.atNotApplicable)
                 {
                     throw new ArgumentException("Invalid token argument type");
                 }
@@ -491,7 +491,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             // Loop through all tokens in new sentence that are NOT the instruction name!
             foreach (RasToken newArgToken in newSentence.Tokens.Skip(1))
             {
-                if (newArgToken.ArgType == RasToken.ArgumentType.atNotSet)
+                if (newArgToken.ArgType == RasToken.ArgumentType.atNotApplicable)
                 {
                     throw new ArgumentException("Invalid token argument type");
                 }

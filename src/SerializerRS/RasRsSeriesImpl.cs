@@ -252,7 +252,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			{
 				throw new ApplicationException("RAPIDSync RS error");
 			}
-			RasToken.TokenType type = RasToken.TokenType.Name;
+			RasToken.TokenType type = RasToken.TokenType.DataName;
 			object userData;
 			if (parameterDeclaration != null)
 			{
@@ -420,7 +420,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			}
 			RasSentence rasSentence = new RasSentence();
 			rasSentence.UserData = routineCall;
-			RasToken.TokenType type = (routineCall is RsPathCallInstruction) ? RasToken.TokenType.PathCall : RasToken.TokenType.Instruction;
+			RasToken.TokenType type = (routineCall is RsPathCallInstruction) ? RasToken.TokenType.PathCall : RasToken.TokenType.PathInstruction;
 			RasToken rasToken = new RasToken(type, routineCall);
 			rasToken.Strings.Add(name);
 			rasSentence.Tokens.Add(rasToken);
@@ -491,7 +491,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 					{
 						throw new ApplicationException("RAPIDSync RS error");
 					}
-					rasToken2.Type = (conditional ? RasToken.TokenType.OptConditional : (optional ? RasToken.TokenType.Optional : RasToken.TokenType.Arg));
+					rasToken2.Type = (conditional ? RasToken.TokenType.ConditionalArgument : (optional ? RasToken.TokenType.OptionalArgument : RasToken.TokenType.RequiredArgument));
 					// Arguments the path instruction does not list as constant parameters are
 					// marked atOther whatever their value.
 					if (rasPathInstruction != null && this.IsSerializableParameter(rsInstructionParameter, rasPathInstruction.Parameters))
@@ -502,7 +502,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 						}
 						else
 						{
-							rasToken2.ArgType = (flag3 ? RasToken.ArgumentType.atData : RasToken.ArgumentType.atValue);
+							rasToken2.ArgType = (flag3 ? RasToken.ArgumentType.atName : RasToken.ArgumentType.atOther);
 						}
 					}
 					else

@@ -1,6 +1,7 @@
-using ABB.Robotics.RobotStudio.Stations.Forms;
+using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.Rapid.Language;
+using RobotStudio.Services.RobApi;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +10,45 @@ using System.Threading.Tasks;
 
 namespace RobotStudio.Services.RapidSync.SerializerRapid
 {
+    /// <summary>
+    /// Serializes the RAPID side of a sync: the routines and data of one controller task, read
+    /// through the module cache of the operation.
+    /// </summary>
+    internal class RapidSerializer : IRasSerializer
+    {
+        public RapidSerializer(RobControllerConnection connection, string taskName, SyncDirection direction,
+            IDictionary<string, RasPathInstruction> pathInstructions, RapidSyncModuleCache moduleCache)
+        {
+            TaskName = taskName;
+            Direction = direction;
+            PathInstructions = pathInstructions;
+            ModuleCache = moduleCache;
+        }
+
+        public string TaskName { get; private set; }
+
+        public SyncDirection Direction { get; private set; }
+
+        public IDictionary<string, RasPathInstruction> PathInstructions { get; private set; }
+
+        public RapidSyncModuleCache ModuleCache { get; private set; }
+
+        /// <summary>
+        /// Both series read the routine through one builder, so the module is read once.
+        /// </summary>
+        public RasSeriesContainer SerializePath(RasRoutineId routineId)
+        {
+            var builder = new RapidSeriesBuilder(this, routineId);
+            var routineUrl = (RapidUrl)("/RAPID/" + TaskName + "/" + routineId.ModuleName + "/" + routineId.RoutineName);
+            return new RasSeriesContainer(new RapidDataSeries(this, builder), new RapidInstructionSeries(this, builder, routineUrl));
+        }
+
+        public IRasDataSeries SerializeData(RasDataId rData)
+        {
+            return new RapidDataSeries(this, new RapidSeriesBuilder(this, rData));
+        }
+    }
+
     internal class RapidDataSeries : IRasDataSeries
     {
         RapidSeriesBuilder _builder;
