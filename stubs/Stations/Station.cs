@@ -359,7 +359,8 @@ namespace ABB.Robotics.RobotStudio.Stations
         public string ModuleName { get; set; }
         public string TaskName { get; private set; }
         public bool Local { get; set; }
-        public bool Synchronize { get; set; }
+        /// <summary>A new declaration takes part in synchronization until the host clears this.</summary>
+        public bool Synchronize { get; set; } = true;
         public RapidStorageType StorageType { get; set; }
 
         public string GetInitialExpression()
