@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ABB.Robotics.RobotStudio.Stations;
 using RapidSync.Example;
+using RobotStudio.Services.Rapid;
 using RobotStudio.Services.RapidSync;
 using Xunit;
 
@@ -93,6 +94,65 @@ ENDMODULE
             Assert.Equal(before, Describe(path));
             Assert.Equal(declarations, task.DataDeclarations.Count());
             Assert.Equal(targets, task.Targets.Count());
+        }
+
+        [Fact]
+        public void SerializeRapidProcedureGivesTheSentencesOfTheRapidSide()
+        {
+            var station = new Station();
+            station.Path("Path_20", "MainModule");
+            station.SetModule("MainModule", MainModule);
+            var context = ControllerSymbolManager.GetTaskContext(station.Connection, "T_ROB1");
+
+            using (var op = new RapidSyncOperation(context, SyncDirection.DownloadFromRobot))
+            {
+                RasSeriesContainer series = RapidSyncService.SerializeRapidProcedure(op, station.Task, "MainModule", "Path_10");
+
+                var instructions = series.InstructionSeries.GetSentencesAsync().Result;
+                Assert.Equal(new[]
+                {
+                    "[MoveL],[ToPoint,p10],[Speed,v100],[Zone,z10],[Tool,tool0]",
+                    "[MoveJ],[ToPoint,p20],[Speed,v200],[Zone,fine],[Tool,tool1],[WObj,wobj1]",
+                    "[MoveL],[ToPoint," + Literal + "],[Speed,v100],[Zone,z10],[Tool,tool0]",
+                    "[Path_20]",
+                    "[MoveAbsJ],[ToJointPos,j10],[Speed,v100],[Zone,fine],[Tool,tool0]",
+                    "[SetDO],[Signal,do1],[Value,1]"
+                }, instructions.Select(s => s.ToString()));
+                Assert.Equal(RasToken.TokenType.PathCall, instructions[3].Tokens[0].Type);
+                Assert.Equal(RasToken.TokenType.OptionalArgument, instructions[1].Tokens[5].Type);
+                Assert.Equal(new[] { RasToken.ArgumentType.atName, RasToken.ArgumentType.atOther, RasToken.ArgumentType.atOther, RasToken.ArgumentType.atName },
+                    instructions[0].Tokens.Skip(1).Select(t => t.ArgType));
+                Assert.Equal(RasToken.ArgumentType.atLiteral, instructions[2].Tokens[1].ArgType);
+                Assert.Equal(new[]
+                {
+                    "[p10],[robtarget],[CONST]," + "[" + Station.P10 + "],[GLOBAL,T_ROB1,MainModule]",
+                    "[p20],[robtarget],[CONST]," + "[" + Station.P20 + "],[GLOBAL,T_ROB1,MainModule]",
+                    "[tool1],[tooldata],[PERS]," + "[" + Tool1 + "],[GLOBAL,T_ROB1,MainModule]",
+                    "[wobj1],[wobjdata],[PERS]," + "[" + Wobj1 + "],[GLOBAL,T_ROB1,MainModule]",
+                    "[j10],[jointtarget],[CONST]," + "[" + J10 + "],[GLOBAL,T_ROB1,MainModule]"
+                }, series.DataSeries.GetSentencesAsync().Result.Select(s => s.ToString()));
+            }
+        }
+
+        [Fact]
+        public void DownloadErrorsEndTheSyncWithTheirMessage()
+        {
+            RsPathProcedure path;
+            var station = StationWithPaths(out path);
+            station.Path("Path_10", "OtherModule");
+            station.SetModule("MainModule", MainModule.Replace("PROC Path_10()", "PROC Path_11()"));
+            var service = new RapidSyncService();
+
+            var log = new List<SyncLogMessage>();
+            Assert.False(service.SyncPathProcedure(station.Task, "OtherModule/Path_10", SyncDirection.DownloadFromRobot, log, null, 0, 1));
+            Assert.Contains(log, m => m.Id.Equals(RasLogMessageID.MODULE_NOT_EXIST));
+
+            log.Clear();
+            Assert.False(service.SyncPathProcedure(station.Task, "MainModule/Path_10", SyncDirection.DownloadFromRobot, log, null, 0, 1));
+            Assert.Contains(log, m => m.Id.Equals(RasLogMessageID.ROUTINE_NOT_EXIST));
+            Assert.Equal("MoveJ ToPoint=p10 Speed=v500 Zone=z50 Tool=tool0", Describe(path));
+
+            Assert.Throws<ArgumentException>(() => service.SyncPathProcedure(station.Task, "Path_10", SyncDirection.DownloadFromRobot, log, null, 0, 1));
         }
     }
 }
