@@ -171,8 +171,9 @@ namespace RobotStudio.Services.RapidSync
 
             for (int i = 0; i < rows; i++) // Left column
             {
-                // Left column may always be reached at score 0, so an exact match there only wins
-                // if its similarity is positive.
+                // Left column carries the score from above, like the top row from the left, or is
+                // reached at score 0; an exact match there only wins if it beats both.
+                if (i > 0) _mtxPat[i, 0].Alternative(_mtxPat[i - 1, 0]._accumSim, RasPathCode.path_n);
                 _mtxPat[i, 0].Alternative(0, RasPathCode.path_w); // Can always get there
                 _mtxPat[i, 0].Alternative(_mtxSim[i, 0], RasPathCode.path_nw);// Exact match
             }
