@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using ABB.Robotics.RobotStudio.Stations;
 using RapidSync.Example;
 using RobotStudio.Services.Rapid;
@@ -97,7 +98,7 @@ ENDMODULE
         }
 
         [Fact]
-        public void SerializeRapidProcedureGivesTheSentencesOfTheRapidSide()
+        public async Task SerializeRapidProcedureGivesTheSentencesOfTheRapidSide()
         {
             var station = new Station();
             station.Path("Path_20", "MainModule");
@@ -108,7 +109,7 @@ ENDMODULE
             {
                 RasSeriesContainer series = RapidSyncService.SerializeRapidProcedure(op, station.Task, "MainModule", "Path_10");
 
-                var instructions = series.InstructionSeries.GetSentencesAsync().Result;
+                var instructions = await series.InstructionSeries.GetSentencesAsync();
                 Assert.Equal(new[]
                 {
                     "[MoveL],[ToPoint,p10],[Speed,v100],[Zone,z10],[Tool,tool0]",
@@ -130,7 +131,7 @@ ENDMODULE
                     "[tool1],[tooldata],[PERS]," + "[" + Tool1 + "],[GLOBAL,T_ROB1,MainModule]",
                     "[wobj1],[wobjdata],[PERS]," + "[" + Wobj1 + "],[GLOBAL,T_ROB1,MainModule]",
                     "[j10],[jointtarget],[CONST]," + "[" + J10 + "],[GLOBAL,T_ROB1,MainModule]"
-                }, series.DataSeries.GetSentencesAsync().Result.Select(s => s.ToString()));
+                }, (await series.DataSeries.GetSentencesAsync()).Select(s => s.ToString()));
             }
         }
 

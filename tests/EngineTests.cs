@@ -67,43 +67,43 @@ namespace RapidSync.Tests
             return S("DataName:" + name, "DataType:robtarget", "Const:CONST", "Value:" + value, "Block:GLOBAL T_ROB1 MainModule");
         }
 
-        private static List<string> Sync(RecordingSerializer target, RecordingSerializer master)
+        private static async Task<List<string>> Sync(RecordingSerializer target, RecordingSerializer master)
         {
             var engine = new RasEngine(target, master);
-            Assert.True(engine.SyncRoutineAsync(new RasRoutineId("T_ROB1", "MainModule", "Path_10"), true, new RasLogMessageCollection(), null, 0, 1).Result);
+            Assert.True(await engine.SyncRoutineAsync(new RasRoutineId("T_ROB1", "MainModule", "Path_10"), true, new RasLogMessageCollection(), null, 0, 1));
             return target.Instructions.Edits;
         }
 
         [Fact]
-        public void MatchSetPairsChangedDeclarationsWithTheirOldVersions()
+        public async Task MatchSetPairsChangedDeclarationsWithTheirOldVersions()
         {
             var target = new RecordingSerializer();
             target.Data.Sentences.AddRange(new[] { Robtarget("p20", "[[9,8,7],[6,5,4]]"), Robtarget("p10", "[[1,2,3],[4,5,6]]") });
             var master = new RecordingSerializer();
             master.Data.Sentences.AddRange(new[] { Robtarget("p10", "[[1,2,3],[4,5,7]]"), Robtarget("p20", "[[9,8,7],[6,5,3]]") });
 
-            Assert.True(new RasEngine(target, master).SyncData(new RasDataId("T_ROB1", "MainModule", "p10"), true, null).Result);
+            Assert.True(await new RasEngine(target, master).SyncData(new RasDataId("T_ROB1", "MainModule", "p10"), true, null));
 
             Assert.Equal(new[] { "token Value:[[[9,8,7],[6,5,4]]] by Value:[[[9,8,7],[6,5,3]]]", "token Value:[[[1,2,3],[4,5,6]]] by Value:[[[1,2,3],[4,5,7]]]" },
                 target.Data.Edits);
         }
 
         [Fact]
-        public void TrimSentencesKeepsOneEqualSentenceAtEachEnd()
+        public async Task TrimSentencesKeepsOneEqualSentenceAtEachEnd()
         {
             var target = new RecordingSerializer();
             target.Instructions.Sentences.AddRange(new[] { Move("p1"), Move("p2"), Move("p3"), Move("p4"), Move("p5") });
             var master = new RecordingSerializer();
             master.Instructions.Sentences.AddRange(new[] { Move("p1"), Move("p2"), Move("p3", "v500"), Move("p4"), Move("p5") });
 
-            Sync(target, master);
+            await Sync(target, master);
 
             Assert.Equal(new[] { Move("p2").ToString(), Move("p3").ToString(), Move("p4").ToString() }, target.Instructions.Sentences.Select(s => s.ToString()));
             Assert.Equal(new[] { Move("p2").ToString(), Move("p3", "v500").ToString(), Move("p4").ToString() }, master.Instructions.Sentences.Select(s => s.ToString()));
         }
 
         [Fact]
-        public void RefusedTokenReplacementFallsBackToTheSentence()
+        public async Task RefusedTokenReplacementFallsBackToTheSentence()
         {
             var target = new RecordingSerializer();
             target.Instructions.Sentences.Add(Move("p1"));
@@ -111,11 +111,11 @@ namespace RapidSync.Tests
             var master = new RecordingSerializer();
             master.Instructions.Sentences.Add(Move("p1", "v500"));
 
-            Assert.Equal("replace " + Move("p1") + " by " + Move("p1", "v500"), Sync(target, master).Last());
+            Assert.Equal("replace " + Move("p1") + " by " + Move("p1", "v500"), (await Sync(target, master)).Last());
 
             target.Instructions.Edits.Clear();
             target.Instructions.AcceptSentences = false;
-            Assert.Equal(new[] { "insert " + Move("p1", "v500") + " before " + Move("p1"), "delete " + Move("p1") }, Sync(target, master).Skip(2));
+            Assert.Equal(new[] { "insert " + Move("p1", "v500") + " before " + Move("p1"), "delete " + Move("p1") }, (await Sync(target, master)).Skip(2));
         }
 
         private static readonly RasSentence Home = S("PathInstruction:MoveAbsJ", "RequiredArgument:ToJointPos home", "RequiredArgument:Speed v1000", "RequiredArgument:Zone fine", "RequiredArgument:Tool tool0");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using ABB.Robotics.RobotStudio.Stations;
 using RobotStudio.Services.Rapid;
 using RobotStudio.Services.RapidSync;
@@ -48,7 +49,7 @@ namespace RapidSync.Tests
         }
 
         [Fact]
-        public void NamesLongerThanTheControllersLimitAbortTheSync()
+        public async Task NamesLongerThanTheControllersLimitAbortTheSync()
         {
             var station = new Station(new Version(5, 61));
             string longName = "Module_with_a_long_name";
@@ -56,25 +57,25 @@ namespace RapidSync.Tests
             var log = new List<SyncLogMessage>();
 
             using (var op = Operation(station))
-                Assert.False(op.SyncPathProcedureAsync(station.Task, longName + "/Path_10", log, null, 0, 1).Result);
+                Assert.False(await op.SyncPathProcedureAsync(station.Task, longName + "/Path_10", log, null, 0, 1));
 
             Assert.Equal(new[] { RasLogMessageID.SYNC_ABORTED, RasLogMessageID.IDENTIFIER_TOO_LONG }, log.Select(m => (RasLogMessageID)m.Id).OrderBy(id => id));
             Assert.Equal(longName, log.Single(m => m.Id.Equals(RasLogMessageID.IDENTIFIER_TOO_LONG)).Strings[0]);
         }
 
         [Fact]
-        public void SeveralSyncsAreWrittenByOneCommitAndNotWithoutIt()
+        public async Task SeveralSyncsAreWrittenByOneCommitAndNotWithoutIt()
         {
             var station = StationWithTwoPaths();
             var log = new List<SyncLogMessage>();
 
             using (var op = Operation(station))
             {
-                Assert.True(op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1).Result);
-                Assert.True(op.SyncPathProcedureAsync(station.Task, "MainModule/Path_20", log, null, 0, 1).Result);
+                Assert.True(await op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1));
+                Assert.True(await op.SyncPathProcedureAsync(station.Task, "MainModule/Path_20", log, null, 0, 1));
                 Assert.Equal(MainModule, station.Module("MainModule"));
-                op.CommitModuleChangesAsync().Wait();
-                Assert.Throws<InvalidOperationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1).GetAwaiter().GetResult());
+                await op.CommitModuleChangesAsync();
+                await Assert.ThrowsAsync<InvalidOperationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1));
             }
 
             Assert.Equal("MODULE MainModule\n    CONST robtarget p10:=" + Station.P10 + ";\n\n"
@@ -83,18 +84,18 @@ namespace RapidSync.Tests
         }
 
         [Fact]
-        public void DisposedOperationsWriteNothingAndRefuseSyncs()
+        public async Task DisposedOperationsWriteNothingAndRefuseSyncs()
         {
             var station = StationWithTwoPaths();
             var log = new List<SyncLogMessage>();
             var op = Operation(station);
 
-            Assert.True(op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1).Result);
-            Assert.Throws<ApplicationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_99", log, null, 0, 1).GetAwaiter().GetResult());
+            Assert.True(await op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1));
+            await Assert.ThrowsAsync<ApplicationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_99", log, null, 0, 1));
             op.Dispose();
 
             Assert.Equal(MainModule, station.Module("MainModule"));
-            Assert.Throws<InvalidOperationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1).GetAwaiter().GetResult());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1));
         }
     }
 }

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using ABB.Robotics.RobotStudio.Stations;
-using RapidSync.Example;
 using RobotStudio.Services.RapidSync;
 using Xunit;
 

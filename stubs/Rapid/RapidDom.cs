@@ -208,7 +208,6 @@ namespace RobotStudio.Services.Rapid.Language
     public class RapidSymbolParameter
     {
         public string Name { get; internal set; }
-        public string DataType { get; internal set; }
         public bool Optional { get; internal set; }
     }
 

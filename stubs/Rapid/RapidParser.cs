@@ -345,8 +345,8 @@ namespace RobotStudio.Services.Rapid.Language
                 {
                     bool optional = Accept("\\");
                     if (Accept("VAR") || Accept("PERS") || Accept("INOUT")) { }
-                    string dataType = ExpectName().Text;
-                    routine.Symbol.Parameters.Add(new RapidSymbolParameter { DataType = dataType, Name = ExpectName().Text, Optional = optional });
+                    ExpectName();
+                    routine.Symbol.Parameters.Add(new RapidSymbolParameter { Name = ExpectName().Text, Optional = optional });
                     if (Accept("{"))
                     {
                         while (!Is("}") && Peek().Text.Length > 0) _pos++;

@@ -1,6 +1,6 @@
+! Stand-in for the controller's system module: the data every task has and the parameter
+! lists of the instructions a station describes. The bodies are empty; only the headers are read.
 MODULE BASE(SYSMODULE, NOSTEPIN, VIEWONLY)
-    ! Stand-in system module: the data every task has and the parameter lists of the
-    ! instructions a station describes. The bodies are empty; only the headers are read.
     PERS tooldata tool0:=[TRUE,[[0,0,0],[1,0,0,0]],[0.001,[0,0,0.001],[1,0,0,0],0,0,0]];
     PERS wobjdata wobj0:=[FALSE,TRUE,"",[[0,0,0],[1,0,0,0]],[[0,0,0],[1,0,0,0]]];
     PERS loaddata load0:=[0.001,[0,0,0.001],[1,0,0,0],0,0,0];

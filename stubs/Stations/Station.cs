@@ -75,8 +75,6 @@ namespace ABB.Robotics.RobotStudio.Stations
             return removed;
         }
 
-        public int Count { get { return _items.Count; } }
-
         public IEnumerator<T> GetEnumerator()
         {
             return _items.GetEnumerator();
