@@ -88,12 +88,14 @@ namespace RapidSync.Tests
         {
             var station = new Station();
             var service = new RapidSyncService();
-            string broken = WriteFile("MODULE MainModule\n    PROC Path_10()\n        MoveL p10,,v100;\n        counter := ;\n    ENDPROC\nENDMODULE\n");
+            string broken = WriteFile("MODULE MainModule\n    PROC Path_10()\n        MoveL p10,,v100;\n        counter := ;\n        MoveL a1 v100,fine,tool0;\n"
+                + "        MoveL a1,v100,fine,tool0\n        MoveL a2,v100,fine,tool0;\n    ENDPROC\nENDMODULE\n");
 
             RapidSyncResult result = await service.SynchronizeModuleFileAsync(station.Task, broken, SyncDirection.DownloadFromRobot, null);
 
             Assert.False(result.Success);
-            Assert.Equal(new[] { "SyntaxError (3,19)-(3,20), Expression expected", "SyntaxError (4,20)-(4,21), Expression expected" },
+            Assert.Equal(new[] { "SyntaxError (3,19)-(3,20), Expression expected", "SyntaxError (4,20)-(4,21), Expression expected",
+                "SyntaxError (5,18)-(5,22), Unexpected 'v100'", "SyntaxError (7,9)-(7,14), Unexpected 'MoveL'" },
                 result.LogMessages.Select(m => m.ToString()));
             Assert.Empty(station.Task.PathProcedures);
 

@@ -38,8 +38,9 @@ namespace RapidSync.Tests
             var station = new Station();
             station.SetModule("MainModule", MainModule);
             station.Data(new RsRobTarget(), "p10", "MainModule", Station.P10);
+            station.Data(new RsRobTarget(), "p20", "MainModule", Station.P20);
             station.Move(station.Path("Path_10", "MainModule"), "MoveL", "p10", "v100", "z10", "tool0");
-            station.Move(station.Path("Path_20", "MainModule"), "MoveJ", "p10", "v200", "fine", "tool0");
+            station.Move(station.Path("Path_20", "MainModule"), "MoveJ", "p20", "v200", "fine", "tool0");
             return station;
         }
 
@@ -78,9 +79,10 @@ namespace RapidSync.Tests
                 await Assert.ThrowsAsync<InvalidOperationException>(() => op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", log, null, 0, 1));
             }
 
-            Assert.Equal("MODULE MainModule\n    CONST robtarget p10:=" + Station.P10 + ";\n\n"
+            Assert.Equal("MODULE MainModule\n    CONST robtarget p10:=" + Station.P10 + ";\n"
+                + "    CONST robtarget p20:=" + Station.P20 + ";\n\n"
                 + "    PROC Path_10()\n        MoveL p10,v100,z10,tool0;\n    ENDPROC\n\n"
-                + "    PROC Path_20()\n        MoveJ p10,v200,fine,tool0;\n    ENDPROC\nENDMODULE\n", station.Module("MainModule"));
+                + "    PROC Path_20()\n        MoveJ p20,v200,fine,tool0;\n    ENDPROC\nENDMODULE\n", station.Module("MainModule"));
         }
 
         [Fact]

@@ -200,6 +200,7 @@ namespace RobotStudio.Services.Rapid
             public int End;
             public Func<string> Text;
             public int Sequence;
+            public bool Routine;
         }
 
         private class TextChange : ITextChange
@@ -224,9 +225,9 @@ namespace RobotStudio.Services.Rapid
 
         public bool IsEmpty { get { return _edits.Count == 0; } }
 
-        private void Add(int start, int end, Func<string> text)
+        private void Add(int start, int end, Func<string> text, bool routine = false)
         {
-            _edits.Add(new Edit { Start = start, End = end, Text = text, Sequence = _edits.Count });
+            _edits.Add(new Edit { Start = start, End = end, Text = text, Sequence = _edits.Count, Routine = routine });
         }
 
         private int LineStart(int offset)
@@ -278,15 +279,15 @@ namespace RobotStudio.Services.Rapid
         {
             string indent = collection.Indent;
             string before = element is RapidDomRoutine ? "\n" : string.Empty;
-            Add(collection.InsertOffset, collection.InsertOffset, () => before + indent + element.Render(indent) + "\n");
+            Add(collection.InsertOffset, collection.InsertOffset, () => before + indent + element.Render(indent) + "\n", element is RapidDomRoutine);
         }
 
-        /// <summary>The original text with the edits, in text order; an edit inside an earlier one is dropped.</summary>
+        /// <summary>The original text with the edits, in text order (data before routines at one offset); an edit inside an earlier one is dropped.</summary>
         public string Apply()
         {
             var text = new System.Text.StringBuilder();
             int pos = 0;
-            foreach (var edit in _edits.OrderBy(e => e.Start).ThenBy(e => e.End > e.Start ? 1 : 0).ThenBy(e => e.Sequence))
+            foreach (var edit in _edits.OrderBy(e => e.Start).ThenBy(e => e.End > e.Start ? 1 : 0).ThenBy(e => e.Routine).ThenBy(e => e.Sequence))
             {
                 if (edit.Start < pos)
                     continue;

@@ -433,12 +433,21 @@ namespace RobotStudio.Services.Rapid.Language
             return statement;
         }
 
-        /// <summary>Tokens up to a ",", ";" or "\" outside brackets.</summary>
+        private static readonly string[] Operators = { "AND", "OR", "XOR", "NOT", "DIV", "MOD" };
+
+        private static bool IsOperand(Token token)
+        {
+            return (token.IsName && !Operators.Contains(token.Text, StringComparer.OrdinalIgnoreCase))
+                || char.IsDigit(token.Text[0]) || token.Text[0] == '"';
+        }
+
+        /// <summary>Tokens up to a ",", ";" or "\" outside brackets; two operands side by side are an error.</summary>
         private RapidDomExpression ParseExpression()
         {
             Token first = Peek();
             int firstPos = _pos;
             int depth = 0;
+            bool afterOperand = false;
             while (Peek().Text.Length > 0)
             {
                 string t = Peek().Text;
@@ -450,6 +459,9 @@ namespace RobotStudio.Services.Rapid.Language
                     throw new SyntaxError(Peek(), "Unexpected '" + t + "'");
                 if (depth == 0 && (Is("ENDPROC") || Is("ENDMODULE")))
                     break;
+                if (afterOperand && (IsOperand(Peek()) || t == "["))
+                    throw new SyntaxError(Peek(), "Unexpected '" + t + "'");
+                afterOperand = IsOperand(Peek()) || t == ")" || t == "]" || t == "}";
                 _pos++;
             }
             if (_pos == firstPos)
