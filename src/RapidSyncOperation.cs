@@ -121,10 +121,10 @@ namespace RobotStudio.Services.RapidSync
                         if (ids[i].Length > limit)
                         {
                             RasLogMessage overflowMsg = new RasLogMessage(RasLogMessageID.IDENTIFIER_TOO_LONG, ids[i], string.Empty);
-                            // Relies on a non-null message list here.
-                            msgs.Add(overflowMsg);
+                            // With no log list the messages are not collected.
+                            msgs?.Add(overflowMsg);
                             // Unfortunately, we must terminate the synch
-                            msgs.Add(new RasLogMessage(RasLogMessageID.SYNC_ABORTED));
+                            msgs?.Add(new RasLogMessage(RasLogMessageID.SYNC_ABORTED));
                             // Returning from inside try still runs finally, which copies both
                             // messages into the caller's list.
                             return false;
@@ -168,9 +168,9 @@ namespace RobotStudio.Services.RapidSync
             }
             catch (RapidSyncException e)
             {
-                // Assumes a log list was supplied; finally then also appends any collected
-                // messages.
-                logMessageList.Add(TaskHelper.CreateSyncLogMessage(e.SyncMessage.MessageId, e.SyncMessage.Strings));
+                // Logged only when a log list was supplied; finally then also appends any
+                // collected messages.
+                logMessageList?.Add(TaskHelper.CreateSyncLogMessage(e.SyncMessage.MessageId, e.SyncMessage.Strings));
                 return false;
             }
             finally
@@ -214,7 +214,7 @@ namespace RobotStudio.Services.RapidSync
             }
             catch (RapidSyncException e)
             {
-                logMessageList.Add(TaskHelper.CreateSyncLogMessage(e.SyncMessage.MessageId, e.SyncMessage.Strings));
+                logMessageList?.Add(TaskHelper.CreateSyncLogMessage(e.SyncMessage.MessageId, e.SyncMessage.Strings));
             }
             finally
             {

@@ -380,9 +380,8 @@ namespace RobotStudio.Services.RapidSync
           declName = null;
         }
 
-        // Returns true for any id with the file scheme, even when parsing failed and filePath is
-        // null, so callers take the file branch with a null path.
-        return true;
+        // An id with the file scheme that could not be parsed is not taken as a file id.
+        return filePath != null;
 
       }
       return false;

@@ -456,16 +456,16 @@ namespace RobotStudio.Services.RapidSync
                             if (iSeries != null)
                             {
                                 // For instructions the new sentence is inserted before the old one
-                                // so it keeps its place; the result of the delete is not checked.
+                                // so it keeps its place; a failed delete also fails the replace.
                                 ok = iSeries.InsertSentenceBefore(targetSentences[tix], masterSentences[mix]);
-                                iSeries.DeleteSentence(targetSentences[tix]);
+                                ok &= iSeries.DeleteSentence(targetSentences[tix]);
                             }
                             else
                             {
                                 // For data the order is delete then append, since position does
-                                // not matter.
-                                targetSeries.DeleteSentence(targetSentences[tix]);
-                                ok = await targetSeries.InsertSentenceAsync(masterSentences[mix]);
+                                // not matter; nothing is appended when the delete fails.
+                                ok = targetSeries.DeleteSentence(targetSentences[tix])
+                                    && await targetSeries.InsertSentenceAsync(masterSentences[mix]);
                             }
 
                             if (!ok)

@@ -145,8 +145,8 @@ namespace RobotStudio.Services.RapidSync
             BackTrack(out vecPath, out _maxValue);
 
             // Every line starts unmatched at -1; only diagonal steps on the path set a mapping.
-            if(rows>0)_vecAtoB = Enumerable.Repeat(-1, rows).ToList();
-            if(cols>0)_vecBtoA = Enumerable.Repeat(-1, cols).ToList();
+            _vecAtoB = Enumerable.Repeat(-1, rows).ToList();
+            _vecBtoA = Enumerable.Repeat(-1, cols).ToList();
 
             // Only diagonal moves mark matched pairs, e.g. path cell (2,3) reached diagonally maps
             // A[2] to B[3] and back.

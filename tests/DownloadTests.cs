@@ -98,6 +98,25 @@ ENDMODULE
         }
 
         [Fact]
+        public void LiteralsOfOtherTypesThanTheTargetStayArgumentValues()
+        {
+            RsPathProcedure path;
+            var station = StationWithPaths(out path);
+            string module = "MODULE MainModule\n    CONST jointtarget j10:=" + J10 + ";\n\n    PROC Path_10()\n"
+                + "        MoveL p10,[100,500,5000,1000],z10,tool0\\WObj:=" + Wobj1 + ";\n"
+                + "        MoveAbsJ j10,[200,500,5000,1000],fine,tool0;\n    ENDPROC\nENDMODULE\n";
+            station.SetModule("MainModule", module);
+            var service = new RapidSyncService();
+            var log = new List<SyncLogMessage>();
+
+            Assert.True(service.SyncPathProcedure(station.Task, "MainModule/Path_10", SyncDirection.DownloadFromRobot, log, null, 0, 1));
+
+            Assert.Equal("MoveL ToPoint=p10 Speed=[100,500,5000,1000] Zone=z10 Tool=tool0 WObj=" + Wobj1 + "\n"
+                + "MoveAbsJ ToJointPos=j10 Speed=[200,500,5000,1000] Zone=fine Tool=tool0", Describe(path));
+            Assert.DoesNotContain(station.Task.DataDeclarations, d => d.Name.StartsWith("il_"));
+        }
+
+        [Fact]
         public async Task SerializeRapidProcedureGivesTheSentencesOfTheRapidSide()
         {
             var station = new Station();
@@ -147,6 +166,7 @@ ENDMODULE
             var log = new List<SyncLogMessage>();
             Assert.False(service.SyncPathProcedure(station.Task, "OtherModule/Path_10", SyncDirection.DownloadFromRobot, log, null, 0, 1));
             Assert.Contains(log, m => m.Id.Equals(RasLogMessageID.MODULE_NOT_EXIST));
+            Assert.False(service.SyncPathProcedure(station.Task, "OtherModule/Path_10", SyncDirection.DownloadFromRobot, null, null, 0, 1));
 
             log.Clear();
             Assert.False(service.SyncPathProcedure(station.Task, "MainModule/Path_10", SyncDirection.DownloadFromRobot, log, null, 0, 1));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ABB.Robotics.RobotStudio.Stations;
@@ -58,7 +59,10 @@ namespace RapidSync.Tests
             var log = new List<SyncLogMessage>();
 
             using (var op = Operation(station))
+            {
                 Assert.False(await op.SyncPathProcedureAsync(station.Task, longName + "/Path_10", log, null, 0, 1));
+                Assert.False(await op.SyncPathProcedureAsync(station.Task, longName + "/Path_10", null, null, 0, 1));
+            }
 
             Assert.Equal(new[] { RasLogMessageID.SYNC_ABORTED, RasLogMessageID.IDENTIFIER_TOO_LONG }, log.Select(m => (RasLogMessageID)m.Id).OrderBy(id => id));
             Assert.Equal(longName, log.Single(m => m.Id.Equals(RasLogMessageID.IDENTIFIER_TOO_LONG)).Strings[0]);
@@ -83,6 +87,25 @@ namespace RapidSync.Tests
                 + "    CONST robtarget p20:=" + Station.P20 + ";\n\n"
                 + "    PROC Path_10()\n        MoveL p10,v100,z10,tool0;\n    ENDPROC\n\n"
                 + "    PROC Path_20()\n        MoveJ p20,v200,fine,tool0;\n    ENDPROC\nENDMODULE\n", station.Module("MainModule"));
+        }
+
+        [Fact]
+        public async Task AModuleFileThatCannotBeWrittenFailsTheCommit()
+        {
+            var station = StationWithTwoPaths();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mod");
+            File.WriteAllText(file, MainModule);
+            var context = IsolatedRapidTaskContext.GetRapidTaskContext(station.Connection, ControllerSymbolManager.GetTaskContext(station.Connection, "T_ROB1"), file);
+            await context.OpenDocumentFromControllerFileItem(file);
+
+            using (var op = new RapidSyncOperation(context, SyncDirection.FromStation))
+            {
+                Assert.True(await op.SyncPathProcedureAsync(station.Task, "MainModule/Path_10", new List<SyncLogMessage>(), null, 0, 1));
+                File.Delete(file);
+                Directory.CreateDirectory(file);
+                await Assert.ThrowsAsync<UnauthorizedAccessException>(() => op.CommitModuleChangesAsync());
+            }
+            Directory.Delete(file);
         }
 
         [Fact]

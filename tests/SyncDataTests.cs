@@ -77,6 +77,7 @@ namespace RapidSync.Tests
             Assert.Equal("[1,2,3]", n30.GetInitialExpression());
 
             service.SyncData(task, "file://" + file + "/n30", SyncDirection.DownloadFromRobot, log);
+            service.SyncData(task, "OtherModule/n30", SyncDirection.DownloadFromRobot, null);
             Assert.Equal("[4,5,6]", n30.GetInitialExpression());
             Assert.DoesNotContain(log, m => m.IsError);
             File.Delete(file);

@@ -403,7 +403,10 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                 string setValue = string.Empty;
                 RsDataDeclaration dataDeclaration = null;
 
-                if(newArgToken.ArgType == RasToken.ArgumentType.atOther)
+                // A literal of another type than jointtarget (speed, zone) is no inline target:
+                // it is written as given.
+                if(newArgToken.ArgType == RasToken.ArgumentType.atOther || (newArgToken.ArgType == RasToken.ArgumentType.atLiteral
+                    && string.Compare("jointtarget", paramister.DataType, StringComparison.OrdinalIgnoreCase) != 0))
                 {
                     // Other
                     setValue = argValue;
@@ -516,9 +519,12 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 
                 RsDataDeclaration dataDeclaration = null;
 
-                // For atOther the argument takes the text as given, and no declaration is tracked
+                // For atOther, and a literal of another type than robtarget (speed, zone, work
+                // object), the argument takes the text as given, and no declaration is tracked
                 // for target creation.
-                switch (newArgToken.ArgType)
+                switch (newArgToken.ArgType == RasToken.ArgumentType.atLiteral
+                    && string.Compare("robtarget", instrParameter.DataType, StringComparison.OrdinalIgnoreCase) != 0
+                    ? RasToken.ArgumentType.atOther : newArgToken.ArgType)
                 {
                     case RasToken.ArgumentType.atOther:
                         // Other

@@ -155,8 +155,8 @@ namespace RobotStudio.Services.RapidSync.SerializerRapid
                     if (module.TaskContext is IsolatedRapidTaskContext && _conn != null
                         && module.CodeDocument.GetControllerSnapshot() == module.CodeDocument.CurrentSnapshot) // Check the document is saved, and has no more changes that can be lost hereafter.
                     {
-                        // A failed transfer is swallowed, leaving that document unchanged, and the
-                        // loop moves on to the remaining modules.
+                        // A failed transfer leaves that document unchanged and is passed on, so
+                        // the sync does not count as a success.
                         try
                         {
                             var doc = module.CodeDocument;
@@ -174,6 +174,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRapid
                         catch
                         {
                             // Unable to write/transfer the module.
+                            throw;
                         }
                     }
                     else if (!(module.TaskContext is IsolatedRapidTaskContext) && _conn != null
