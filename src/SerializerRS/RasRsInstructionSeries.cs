@@ -490,6 +490,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             RsDataDeclaration dataDeclViaPoint = null;
             RsDataDeclaration dataDeclWorkObject = null;
             RsDataDeclaration dataDeclOther = null;
+            List<RsDataDeclaration> inlineDeclarations = new List<RsDataDeclaration>();
 
             // Loop through all tokens in new sentence that are NOT the instruction name!
             foreach (RasToken newArgToken in newSentence.Tokens.Skip(1))
@@ -544,6 +545,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                             // atLiteral: Literal value so we need to create inline data instance 
                             dataDeclaration = RasRsSerializationHelper.CreateInlineDataDeclaration(Task, PathProcedure.ModuleName, "robtarget");
                             setValue = dataDeclaration.Name;
+                            inlineDeclarations.Add(dataDeclaration);
 
                             // Set InitialExpression
                             bool setResult = dataDeclaration.SetInitialExpression(argValue);
@@ -551,7 +553,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                             if (false == setResult)
                             {
                                 // failed to set initial expression!
-                                Task.DataDeclarations.Remove(dataDeclaration); // Remove the data declaration we just created
+                                inlineDeclarations.ForEach(d => Task.DataDeclarations.Remove(d)); // Remove the data declarations this sentence created
                                 return null;
                             }
                         }
