@@ -168,7 +168,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 		/// </summary>
 		protected bool IsSerializableParameter(RsInstructionParameter parameterDeclaration, List<RasInstructionParameter> constantParameters)
 		{
-			RasInstructionParameter rasInstructionParameter = constantParameters.Where<RasInstructionParameter>((RasInstructionParameter p) => string.Compare(parameterDeclaration.Name, p.Name, StringComparison.OrdinalIgnoreCase) == 0).FirstOrDefault<RasInstructionParameter>();
+			RasInstructionParameter rasInstructionParameter = constantParameters.Where(p => string.Compare(parameterDeclaration.Name, p.Name, StringComparison.OrdinalIgnoreCase) == 0).FirstOrDefault();
 			if (rasInstructionParameter == null)
 			{
 				return false;
@@ -214,11 +214,11 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			this._dataSeries = new RasSentenceCollection();
 			// Instructions that yield no sentence (unknown path instruction) are dropped rather
 			// than stopping the whole routine.
-			IEnumerable<RasSentence> collection = from p in this.PathProcedure.Instructions
+			IEnumerable<RasSentence> sentences = from p in this.PathProcedure.Instructions
 			select this.CreateInstructionSentence(p) into p
 			where p != null
 			select p;
-			this._instructionSeries.AddRange(collection);
+			this._instructionSeries.AddRange(sentences);
 			if (this.PathProcedure.Local)
 			{
 				this._instructionSeries.Attributes.Add("LOCAL");
@@ -252,7 +252,6 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			{
 				throw new ApplicationException("RAPIDSync RS error");
 			}
-			RasToken.TokenType type = RasToken.TokenType.DataName;
 			object userData;
 			if (parameterDeclaration != null)
 			{
@@ -262,64 +261,54 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			{
 				userData = dataDeclaration;
 			}
-			RasToken rasToken = new RasToken(type, userData);
-			rasToken.ArgType = RasToken.ArgumentType.atNotApplicable;
-			rasToken.Strings.Add(dataName);
-			RasToken.TokenType type2 = RasToken.TokenType.DataType;
-			object userData2;
-			if (parameterDeclaration != null)
-			{
-				userData2 = parameterDeclaration;
-			}
-			else
-			{
-				userData2 = dataDeclaration;
-			}
-			RasToken rasToken2 = new RasToken(type2, userData2);
-			rasToken2.ArgType = RasToken.ArgumentType.atNotApplicable;
-			string text = (parameterDeclaration == null) ? dataDeclaration.DataType : parameterDeclaration.DataType;
-			rasToken2.Strings.Add(text);
+			RasToken nameToken = new RasToken(RasToken.TokenType.DataName, userData);
+			nameToken.ArgType = RasToken.ArgumentType.atNotApplicable;
+			nameToken.Strings.Add(dataName);
+			RasToken typeToken = new RasToken(RasToken.TokenType.DataType, userData);
+			typeToken.ArgType = RasToken.ArgumentType.atNotApplicable;
+			string dataType = (parameterDeclaration == null) ? dataDeclaration.DataType : parameterDeclaration.DataType;
+			typeToken.Strings.Add(dataType);
 			// The type compared is the parameter's type when one is given, so the built-in
 			// defaults are only skipped when that type reads wobjdata or tooldata.
-			if (string.Compare("wobjdata", text, true, CultureInfo.InvariantCulture) == 0 && string.Compare("wobj0", dataName, true, CultureInfo.InvariantCulture) == 0)
+			if (string.Compare("wobjdata", dataType, true, CultureInfo.InvariantCulture) == 0 && string.Compare("wobj0", dataName, true, CultureInfo.InvariantCulture) == 0)
 			{
 				return null;
 			}
-			if (string.Compare("tooldata", text, true, CultureInfo.InvariantCulture) == 0 && string.Compare("tool0", dataName, true, CultureInfo.InvariantCulture) == 0)
+			if (string.Compare("tooldata", dataType, true, CultureInfo.InvariantCulture) == 0 && string.Compare("tool0", dataName, true, CultureInfo.InvariantCulture) == 0)
 			{
 				return null;
 			}
-			RasToken.TokenType type3 = RasToken.TokenType.Invalid;
-			string str = string.Empty;
+			RasToken.TokenType storageTokenType = RasToken.TokenType.Invalid;
+			string storageKeyword = string.Empty;
 			switch (dataDeclaration.StorageType)
 			{
 			case RapidStorageType.CONST:
-				type3 = RasToken.TokenType.Const;
-				str = "CONST";
+				storageTokenType = RasToken.TokenType.Const;
+				storageKeyword = "CONST";
 				break;
 			case RapidStorageType.PERS:
-				type3 = RasToken.TokenType.Pers;
-				str = "PERS";
+				storageTokenType = RasToken.TokenType.Pers;
+				storageKeyword = "PERS";
 				break;
 			case RapidStorageType.TASK_PERS:
-				type3 = RasToken.TokenType.TaskPers;
-				str = "TASK PERS";
+				storageTokenType = RasToken.TokenType.TaskPers;
+				storageKeyword = "TASK PERS";
 				break;
 			case RapidStorageType.VAR:
-				type3 = RasToken.TokenType.Var;
-				str = "VAR";
+				storageTokenType = RasToken.TokenType.Var;
+				storageKeyword = "VAR";
 				break;
 			case RapidStorageType.PARAMETER:
 				return null;
 			}
-			RasToken rasToken3 = new RasToken(type3, dataDeclaration);
-			rasToken2.ArgType = RasToken.ArgumentType.atNotApplicable;
-			rasToken3.Strings.Add(str);
-			RasToken rasToken4 = new RasToken(RasToken.TokenType.Value, dataDeclaration);
-			rasToken4.ArgType = RasToken.ArgumentType.atNotApplicable;
-			rasToken4.Strings.Add(dataDeclaration.GetInitialExpression());
-			RasToken rasToken5 = new RasToken(RasToken.TokenType.Block, dataDeclaration);
-			rasToken5.ArgType = RasToken.ArgumentType.atNotApplicable;
+			RasToken storageToken = new RasToken(storageTokenType, dataDeclaration);
+			storageToken.ArgType = RasToken.ArgumentType.atNotApplicable;
+			storageToken.Strings.Add(storageKeyword);
+			RasToken valueToken = new RasToken(RasToken.TokenType.Value, dataDeclaration);
+			valueToken.ArgType = RasToken.ArgumentType.atNotApplicable;
+			valueToken.Strings.Add(dataDeclaration.GetInitialExpression());
+			RasToken blockToken = new RasToken(RasToken.TokenType.Block, dataDeclaration);
+			blockToken.ArgType = RasToken.ArgumentType.atNotApplicable;
 			if (!dataDeclaration.Synchronize)
 			{
 				return null;
@@ -327,21 +316,21 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			string routineName = dataDeclaration.GetRoutineName();
 			// Scope token: ROUTINE when the data lives in a routine, else LOCAL or GLOBAL,
 			// followed by task, module and, for routine data, the routine name.
-			rasToken5.Strings.Add((routineName.Length != 0) ? "ROUTINE" : (dataDeclaration.Local ? "LOCAL" : "GLOBAL"));
-			rasToken5.Strings.Add(this.Task.Name);
-			string text2 = dataDeclaration.ModuleName;
+			blockToken.Strings.Add((routineName.Length != 0) ? "ROUTINE" : (dataDeclaration.Local ? "LOCAL" : "GLOBAL"));
+			blockToken.Strings.Add(this.Task.Name);
+			string moduleName = dataDeclaration.ModuleName;
 			// Data without its own module name is attributed to the routine's module, or the
 			// requested module for a standalone data item.
-			if (string.IsNullOrEmpty(text2))
+			if (string.IsNullOrEmpty(moduleName))
 			{
-				text2 = defaultModule;
+				moduleName = defaultModule;
 			}
-			rasToken5.Strings.Add(text2);
+			blockToken.Strings.Add(moduleName);
 			if (routineName.Length != 0)
 			{
-				rasToken5.Strings.Add(routineName);
+				blockToken.Strings.Add(routineName);
 			}
-			RasToken rasToken6 = null;
+			RasToken dimToken = null;
 			RsGenericDataDeclaration rsGenericDataDeclaration = dataDeclaration as RsGenericDataDeclaration;
 			if (rsGenericDataDeclaration != null)
 			{
@@ -350,28 +339,28 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 				int[] dimensions = rsGenericDataDeclaration.GetDimensions();
 				if (dimensions.Length != 0 && dimensions[0] != 0)
 				{
-					rasToken6 = new RasToken(RasToken.TokenType.Dim, dataDeclaration);
-					rasToken6.Strings.Add(Convert.ToString(dimensions[0]));
+					dimToken = new RasToken(RasToken.TokenType.Dim, dataDeclaration);
+					dimToken.Strings.Add(Convert.ToString(dimensions[0]));
 					if (dimensions.Length > 1 && dimensions[1] != 0)
 					{
-						rasToken6.Strings.Add(Convert.ToString(dimensions[1]));
+						dimToken.Strings.Add(Convert.ToString(dimensions[1]));
 					}
 					if (dimensions.Length > 2 && dimensions[2] != 0)
 					{
-						rasToken6.Strings.Add(Convert.ToString(dimensions[2]));
+						dimToken.Strings.Add(Convert.ToString(dimensions[2]));
 					}
 				}
 			}
 			RasSentence rasSentence = new RasSentence();
 			rasSentence.UserData = dataDeclaration;
-			rasSentence.Tokens.Add(rasToken);
-			rasSentence.Tokens.Add(rasToken2);
-			rasSentence.Tokens.Add(rasToken3);
-			rasSentence.Tokens.Add(rasToken4);
-			rasSentence.Tokens.Add(rasToken5);
-			if (rasToken6 != null)
+			rasSentence.Tokens.Add(nameToken);
+			rasSentence.Tokens.Add(typeToken);
+			rasSentence.Tokens.Add(storageToken);
+			rasSentence.Tokens.Add(valueToken);
+			rasSentence.Tokens.Add(blockToken);
+			if (dimToken != null)
 			{
-				rasSentence.Tokens.Add(rasToken6);
+				rasSentence.Tokens.Add(dimToken);
 			}
 			return rasSentence;
 		}
@@ -382,18 +371,18 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 		/// </summary>
 		private RsInstructionParameter FindParameterDeclaration(RsInstructionDescription routineDeclaration, string argumentName)
 		{
-			string text = routineDeclaration.Name + ":";
-			string key = text + argumentName;
+			string keyPrefix = routineDeclaration.Name + ":";
+			string key = keyPrefix + argumentName;
 			RsInstructionParameter result;
 			if (this._paramDeclCache.TryGetValue(key, out result))
 			{
 				return result;
 			}
-			foreach (RsInstructionParameter current in from list in routineDeclaration.InstructionParameterGroups
+			foreach (RsInstructionParameter parameter in from list in routineDeclaration.InstructionParameterGroups
 			from p in list.InstructionParameters
 			select p)
 			{
-				this._paramDeclCache.Add(text + current.Name, current);
+				this._paramDeclCache.Add(keyPrefix + parameter.Name, parameter);
 			}
 			this._paramDeclCache.TryGetValue(key, out result);
 			return result;
@@ -403,14 +392,12 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 		{
 			// Any other instruction kind aborts the whole routine with an exception instead of
 			// being skipped.
-			bool flag = routineCall is RsMoveInstruction || routineCall is RsActionInstruction || routineCall is RsPathCallInstruction;
-			if (!flag)
+			if (!(routineCall is RsMoveInstruction || routineCall is RsActionInstruction || routineCall is RsPathCallInstruction))
 			{
 				throw new ApplicationException("RAPIDSync error: Unsupported instruction type");
 			}
 			string name = routineCall.Name;
-			RasPathInstruction rasPathInstruction = null;
-			rasPathInstruction = this.FindRasPathInstruction(name);
+			RasPathInstruction rasPathInstruction = this.FindRasPathInstruction(name);
 			// Instructions not among the known path instructions are logged and skipped instead of
 			// failing.
 			if (rasPathInstruction == null)
@@ -435,101 +422,101 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
 			{
 				throw new ApplicationException("RAPIDSync RS error");
 			}
-			IEnumerable<RsInstructionArgument> source = from arg in routineCall.InstructionArguments
+			IEnumerable<RsInstructionArgument> enabledArguments = from arg in routineCall.InstructionArguments
 			where arg.Enabled
 			select arg;
-			using (IEnumerator<RsInstructionArgument> enumerator = source.GetEnumerator())
+			using (IEnumerator<RsInstructionArgument> enumerator = enabledArguments.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
-					RsInstructionArgument current = enumerator.Current;
-					string name2 = current.Name;
-					RsInstructionParameter rsInstructionParameter = this.FindParameterDeclaration(rsInstructionDescription, name2);
+					RsInstructionArgument argument = enumerator.Current;
+					string argumentName = argument.Name;
+					RsInstructionParameter rsInstructionParameter = this.FindParameterDeclaration(rsInstructionDescription, argumentName);
 					if (rsInstructionParameter == null)
 					{
 						throw new ApplicationException("RAPIDSync RS error");
 					}
-					bool conditional = current.GetConditional();
+					bool conditional = argument.GetConditional();
 					bool optional = rsInstructionParameter.Optional;
 					// Switch parameters have no value, so only their name is emitted; non-switch
 					// arguments with an empty value are skipped entirely.
-					bool flag2 = string.Compare(rsInstructionParameter.DataType, "switch", StringComparison.OrdinalIgnoreCase) != 0;
-					string text = flag2 ? current.Value : string.Empty;
-					if (flag2 && text.Length == 0)
+					bool hasValue = string.Compare(rsInstructionParameter.DataType, "switch", StringComparison.OrdinalIgnoreCase) != 0;
+					string value = hasValue ? argument.Value : string.Empty;
+					if (hasValue && value.Length == 0)
 					{
 						continue;
 					}
-					bool flag3 = false;
-					bool flag4 = false;
+					bool isData = false;
+					bool isInline = false;
 					RsDataDeclaration rsDataDeclaration = null;
-					if (flag2)
+					if (hasValue)
 					{
 						// Only values that are plain RAPID names are looked up as data;
 						// expressions and literals stay as values.
-						if (RapidLanguageUtils.IsValidRapidName(text))
+						if (RapidLanguageUtils.IsValidRapidName(value))
 						{
-							rsDataDeclaration = task.FindDataDeclarationFromModuleScope(text, this._part.RoutineId.ModuleName);
+							rsDataDeclaration = task.FindDataDeclarationFromModuleScope(value, this._part.RoutineId.ModuleName);
 						}
-						flag3 = (rsDataDeclaration != null);
-						if (flag3)
+						isData = (rsDataDeclaration != null);
+						if (isData)
 						{
 							RsJointTarget rsJointTarget = rsDataDeclaration as RsJointTarget;
 							if (rsJointTarget != null)
 							{
-								flag4 = rsJointTarget.IsInline;
+								isInline = rsJointTarget.IsInline;
 							}
 							else if (rsDataDeclaration is RsRobTarget)
 							{
-								flag4 = ((RsRobTarget)rsDataDeclaration).IsInline;
+								isInline = ((RsRobTarget)rsDataDeclaration).IsInline;
 							}
 						}
 					}
-					RasToken rasToken2 = new RasToken();
+					RasToken argumentToken = new RasToken();
 					// An argument cannot be both conditional and optional; that combination aborts
 					// serialization.
 					if (conditional && optional)
 					{
 						throw new ApplicationException("RAPIDSync RS error");
 					}
-					rasToken2.Type = (conditional ? RasToken.TokenType.ConditionalArgument : (optional ? RasToken.TokenType.OptionalArgument : RasToken.TokenType.RequiredArgument));
+					argumentToken.Type = (conditional ? RasToken.TokenType.ConditionalArgument : (optional ? RasToken.TokenType.OptionalArgument : RasToken.TokenType.RequiredArgument));
 					// Arguments the path instruction does not list as constant parameters are
 					// marked atOther whatever their value.
 					if (rasPathInstruction != null && this.IsSerializableParameter(rsInstructionParameter, rasPathInstruction.Parameters))
 					{
-						if (flag4)
+						if (isInline)
 						{
-							rasToken2.ArgType = RasToken.ArgumentType.atLiteral;
+							argumentToken.ArgType = RasToken.ArgumentType.atLiteral;
 						}
 						else
 						{
-							rasToken2.ArgType = (flag3 ? RasToken.ArgumentType.atName : RasToken.ArgumentType.atOther);
+							argumentToken.ArgType = (isData ? RasToken.ArgumentType.atName : RasToken.ArgumentType.atOther);
 						}
 					}
 					else
 					{
-						rasToken2.ArgType = RasToken.ArgumentType.atOther;
+						argumentToken.ArgType = RasToken.ArgumentType.atOther;
 					}
-					rasToken2.Strings.Add(name2);
-					if (flag2)
+					argumentToken.Strings.Add(argumentName);
+					if (hasValue)
 					{
-						if (flag4)
+						if (isInline)
 						{
 							// Inline targets are written as their initial expression instead of
 							// the hidden data name, and never get their own data sentence.
-							text = rsDataDeclaration.GetInitialExpression();
+							value = rsDataDeclaration.GetInitialExpression();
 						}
-						rasToken2.Strings.Add(text);
+						argumentToken.Strings.Add(value);
 					}
-					rasSentence.Tokens.Add(rasToken2);
+					rasSentence.Tokens.Add(argumentToken);
 					// _serializedData keeps data used by several instructions from producing
 					// duplicate data sentences; data skipped by CreateDataSentence is not recorded
 					// and is retried on each use.
-					if (flag3 && !flag4 && !this._serializedData.Contains(rsDataDeclaration))
+					if (isData && !isInline && !this._serializedData.Contains(rsDataDeclaration))
 					{
-						RasSentence rasSentence2 = this.CreateDataSentence(rsInstructionParameter, text, rsDataDeclaration, this._part.RoutineId.ModuleName);
-						if (rasSentence2 != null)
+						RasSentence dataSentence = this.CreateDataSentence(rsInstructionParameter, value, rsDataDeclaration, this._part.RoutineId.ModuleName);
+						if (dataSentence != null)
 						{
-							this._dataSeries.Add(rasSentence2);
+							this._dataSeries.Add(dataSentence);
 							this._serializedData.Add(rsDataDeclaration);
 						}
 					}
