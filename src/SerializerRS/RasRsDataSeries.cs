@@ -156,7 +156,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             // The initial expression is set before the name and scope, and its result is what the
             // method returns, so a declaration can be created and logged while this still returns
             // false.
-            bool modified2 = newDataDeclaration.SetInitialExpression(value);
+            bool initialExpressionSet = newDataDeclaration.SetInitialExpression(value);
             newDataDeclaration.Name = dataName;
 
             // if robtarget is local, need to set the routine name
@@ -180,7 +180,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             Task.DataDeclarations.Add(newDataDeclaration);
             AddToLog(RasLogMessageID.DATA_CREATED, dataId.DataName, newSentenceDataType);
 
-            return System.Threading.Tasks.Task.FromResult(modified2);
+            return System.Threading.Tasks.Task.FromResult(initialExpressionSet);
         }
 
         public virtual Task<bool> ReplaceSentenceAsync(RasSentence oldSentence, RasSentence newSentence)
@@ -230,24 +230,24 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                     {
                         return false;
                     }
-                    string nt = newToken.Strings[0];
+                    string scope = newToken.Strings[0];
                     // Routine-scoped block tokens are not supported here and raise an error before
                     // any field is read.
-                    if (nt.CompareTo("ROUTINE") == 0)
+                    if (scope.CompareTo("ROUTINE") == 0)
                     {
                         throw new ApplicationException("RAPIDSync RS error");
                     }
                     string tsk = newToken.Strings[1];
                     string mod = newToken.Strings[2];
-                    string rout = nt.CompareTo("ROUTINE") == 0 ? newToken.Strings[3] : string.Empty;
+                    string rout = scope.CompareTo("ROUTINE") == 0 ? newToken.Strings[3] : string.Empty;
 
-                    bool local1 = dataDeclaration.Local;
+                    bool wasLocal = dataDeclaration.Local;
                     // Scope text is compared case-sensitively here, unlike the insert path.
-                    bool local2 = nt.CompareTo("LOCAL") == 0;
+                    bool isLocal = scope.CompareTo("LOCAL") == 0;
 
                     //If a variable gets changed from global to local, remember it and refuse the change.
                     //Once it is declared local, RAPIDSync has no way of knowing if a Robtarget really was local or not.
-                    if (!local1 && local2)
+                    if (!wasLocal && isLocal)
                     {
                         // A global declaration being narrowed to local is recorded with a null
                         // value and the change is refused; a later InsertSentenceAsync that finds
@@ -257,7 +257,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                         return false;
                     }
 
-                    if (local1 && !local2) // from local to global
+                    if (wasLocal && !isLocal) // from local to global
                     {
                         string dataName;
                         string oldModuleName = dataDeclaration.ModuleName;
@@ -283,7 +283,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                     dataDeclaration.SetRoutineName(rout);
                     dataDeclaration.ModuleName = mod;
                     dataDeclaration.SetTaskName(tsk);
-                    dataDeclaration.Local = local2;
+                    dataDeclaration.Local = isLocal;
 
                     Task.DataDeclarations.Add(dataDeclaration);
 
@@ -358,8 +358,8 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                 RsTask modTask = (RsTask)newDataDecl.Parent;
                 // If any target already uses the new declaration, it is left alone so repeated
                 // calls do not add duplicate targets.
-                var oldTargets = modTask.Targets.FirstOrDefault(t => t.RobTarget == newDataDecl);
-                if (oldTargets == null)
+                var existingTarget = modTask.Targets.FirstOrDefault(t => t.RobTarget == newDataDecl);
+                if (existingTarget == null)
                 {
                     // Each target that still uses the old declaration gets a new target in the
                     // same work object using the new robtarget and its name; the old targets stay

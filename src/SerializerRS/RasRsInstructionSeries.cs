@@ -320,10 +320,10 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                 RasToken.TokenType argType;
                 newArgToken.GetArgumentData(proto.Parameters, out argName, out argValue, out argType);
 
-                RsInstructionParameter paramister;
+                RsInstructionParameter instrParameter;
                 RsInstructionArgument argument;
                 
-                if (false == FindNextParameterAndArgument(enumParameterGroups, enumInstrParameters, argName, out paramister, out argument))
+                if (false == FindNextParameterAndArgument(enumParameterGroups, enumInstrParameters, argName, out instrParameter, out argument))
                 {
                     throw new ArgumentException("The instruction argument is not found in the description");
                 }
@@ -386,12 +386,12 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                 RasToken.TokenType argType;
                 newArgToken.GetArgumentData(proto.Parameters, out argName, out argValue, out argType);
 
-                RsInstructionParameter paramister;
+                RsInstructionParameter instrParameter;
                 RsInstructionArgument argument;
 
                 // A parameter name missing from the description, or given out of order, ends the
                 // search and throws.
-                if (false == FindNextParameterAndArgument(enumParameterGroups, enumInstrArguments, argName, out paramister, out argument))
+                if (false == FindNextParameterAndArgument(enumParameterGroups, enumInstrArguments, argName, out instrParameter, out argument))
                 {
                     throw new ArgumentException("The instruction argument is not found in the description");
                 }
@@ -406,7 +406,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
                 // A literal of another type than jointtarget (speed, zone) is no inline target:
                 // it is written as given.
                 if(newArgToken.ArgType == RasToken.ArgumentType.atOther || (newArgToken.ArgType == RasToken.ArgumentType.atLiteral
-                    && string.Compare("jointtarget", paramister.DataType, StringComparison.OrdinalIgnoreCase) != 0))
+                    && string.Compare("jointtarget", instrParameter.DataType, StringComparison.OrdinalIgnoreCase) != 0))
                 {
                     // Other
                     setValue = argValue;
@@ -711,11 +711,10 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             }
             RasToken.TokenType type;
             string name;
+            sentence.GetInstructionNameTokenData(out type, out name);
             // The log content is always empty; only the message code and instruction name are
             // recorded.
-            string content = String.Empty;
-            sentence.GetInstructionNameTokenData(out type, out name);
-            AddToLog(code, name, content);
+            AddToLog(code, name, String.Empty);
         }
         /// <summary>
         /// Fidns the process definition and styule which is capable of matching the instruction
