@@ -71,9 +71,7 @@ namespace RobotStudio.Services.RapidSync
             // Serialize (module cache built here)
             SerializerRapid.RapidSerializer rapidS = new SerializerRapid.RapidSerializer(controller.GetControllerConnection(), task.Name, direction, pathRoutines, _moduleCache);
             SerializerRS.RsSerializer rsS = new SerializerRS.RsSerializer(controller, task, pathRoutines);
-            RasEngine engine = new RasEngine(rapidS, rsS);
-            
-            return engine;
+            return new RasEngine(rapidS, rsS);
 
         }
 
@@ -104,16 +102,14 @@ namespace RobotStudio.Services.RapidSync
 
             try
             {
-                string controllerId = controller.SystemId;
-
                 if (_direction == SyncDirection.RsToController)
                 {
                     //
                     // First, we need to check if user has modified procedure name in RAPID, and prevent sync if character limits are exceeded
                     //
-                    UInt32 hh, mm;
-                    ApiServices.Controller.GetRobotWareVersion(controller, out hh, out mm);
-                    int limit = RapidLanguageUtils.GetMaxRapidIdentifierLength((int)hh, (int)mm);
+                    UInt32 major, minor;
+                    ApiServices.Controller.GetRobotWareVersion(controller, out major, out minor);
+                    int limit = RapidLanguageUtils.GetMaxRapidIdentifierLength((int)major, (int)minor);
                     // Checks the module name then the routine name against the identifier limit of
                     // the controller's RobotWare version.
                     for (int i = 0; i < 2; i++)

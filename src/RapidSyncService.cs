@@ -71,7 +71,7 @@ namespace RobotStudio.Services.RapidSync
       List<SyncLogMessage> logMessageList, ABB.Robotics.RobotStudio.ProgressNotification progressDelegate,
       double progressStart, double progressEnd)
     {
-      var tskCtx = (RapidTaskContext)null;
+      RapidTaskContext tskCtx = null;
       ICodeDocument doc = null;
       try
       {
@@ -288,7 +288,7 @@ namespace RobotStudio.Services.RapidSync
         if (!set.Contains(instr.Name))
         {
           set.Add(instr.Name);
-          var tmp = new RasPathInstruction(instr.Name);
+          var pathInstruction = new RasPathInstruction(instr.Name);
           foreach (RsInstructionParameterGroup ipg in instr.InstructionParameterGroups)
           {
             foreach (RsInstructionParameter par in ipg.InstructionParameters)
@@ -315,13 +315,13 @@ namespace RobotStudio.Services.RapidSync
               if (accept)
               {
                 var p = new RasInstructionParameter(par.DataType, par.Name, par.Dimensions);
-                tmp.Parameters.Add(p);
+                pathInstruction.Parameters.Add(p);
               }
             }
           }
           // An instruction is added even when no parameter was accepted, so its name is still
           // known to the serializer.
-          matches.Add(tmp);
+          matches.Add(pathInstruction);
         }
       }
 
@@ -337,22 +337,17 @@ namespace RobotStudio.Services.RapidSync
     public static RasSeriesContainer SerializeRapidProcedure(RapidSyncOperation op, RsTask task, string moduleName, string pathName)
     {
 
-      RapidSyncOperation srOp = op; 
-      
-        RapidSyncModuleCache modCache = srOp.ModuleCache;
+        RapidSyncModuleCache modCache = op.ModuleCache;
         // Keys are compared without case; ToDictionary throws on duplicate names, which the
         // case-insensitive set and Except above rule out.
-        var Dictionary = GetSynchronizablePathInstructions(task).ToDictionary(ins => ins.RoutineName, StringComparer.OrdinalIgnoreCase);
+        var pathInstructions = GetSynchronizablePathInstructions(task).ToDictionary(ins => ins.RoutineName, StringComparer.OrdinalIgnoreCase);
         var ctrl = (RsIrc5Controller)task.Parent;
-        var msgCol = new RasLogMessageCollection();
 
         var routId  = new RasRoutineId(task.Name, moduleName, pathName);
           // Serialization always reads from the robot side, whatever direction the given operation
           // was created with.
-          var sr = new RapidSerializer(ctrl.GetControllerConnection(), task.Name, SyncDirection.DownloadFromRobot, Dictionary, modCache);
-          RasSeriesContainer contRasSeries = sr.SerializePath(routId);
-
-        return contRasSeries;
+          var sr = new RapidSerializer(ctrl.GetControllerConnection(), task.Name, SyncDirection.DownloadFromRobot, pathInstructions, modCache);
+          return sr.SerializePath(routId);
     }
 
 

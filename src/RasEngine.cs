@@ -90,9 +90,9 @@ namespace RobotStudio.Services.RapidSync
         {
             this._logMessages = logMessages;
             IRasDataSeries stationSeries = _stationSerializer.SerializeData(rData);
-            IRasDataSeries srcSeries = _rapidSerializer.SerializeData(rData);
-            IRasDataSeries masterSeries = cmIsMaster ? stationSeries : srcSeries;
-            IRasDataSeries targetSeries = cmIsMaster ? srcSeries : stationSeries;
+            IRasDataSeries rapidSeries = _rapidSerializer.SerializeData(rData);
+            IRasDataSeries masterSeries = cmIsMaster ? stationSeries : rapidSeries;
+            IRasDataSeries targetSeries = cmIsMaster ? rapidSeries : stationSeries;
 
             // Log messages are attached only when a collection is given, unlike the routine sync,
             // which always attaches them.
@@ -228,10 +228,6 @@ namespace RobotStudio.Services.RapidSync
                         trell.Init(targetSentences, masterSentences, false);
                         trell.Calculate();
                     });
-
-            int numTar = targetSentences.Count;
-            int numMas = masterSentences.Count;
-
 
             await targetSeries.BeginEditAsync(masterSentences.Attributes);
             // Deletes run first and replacements last, and each later step runs only if the one

@@ -124,13 +124,11 @@ namespace ABB.Robotics.RobotStudio.Stations
         public RsIrc5Controller(string systemId, Version robotWareVersion, RsControllerConnection connection)
         {
             Name = systemId;
-            SystemId = systemId;
             RobotWareVersion = robotWareVersion;
             ControllerConnection = connection;
             Tasks = new RsTaskCollection(this);
         }
 
-        public string SystemId { get; private set; }
         public Version RobotWareVersion { get; private set; }
         public RsControllerConnection ControllerConnection { get; private set; }
         public RsTaskCollection Tasks { get; private set; }
