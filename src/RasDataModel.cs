@@ -169,11 +169,11 @@ namespace RobotStudio.Services.RapidSync
             else
                 throw new ApplicationException("Erroneous block token data");
 
-            RasDataId route = new RasDataId();
-            route.TaskName = tok.GetString(2);
-            route.ModuleName = tok.GetString(3);
-            if (isRoutine) route.RoutineName = tok.GetString(4);
-            return new RasDataIdContainer(isLocal, route);
+            RasDataId dataId = new RasDataId();
+            dataId.TaskName = tok.GetString(2);
+            dataId.ModuleName = tok.GetString(3);
+            if (isRoutine) dataId.RoutineName = tok.GetString(4);
+            return new RasDataIdContainer(isLocal, dataId);
         }
 
         /// <summary>

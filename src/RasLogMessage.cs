@@ -55,14 +55,14 @@ namespace RobotStudio.Services.RapidSync
         {
             // XOR-combines the ID with every string hash; strings equal under ordinal comparison
             // give equal hashes, as Equals needs.
-            int cap = (int)MessageId;
+            int hash = (int)MessageId;
 
             // XOR ignores order, so the same strings in another order share a hash but are still
             // not Equal.
             for (int a = Strings.Count, b = 0; b < a; b++)
-                cap ^= Strings[b].GetHashCode();
+                hash ^= Strings[b].GetHashCode();
 
-            return cap;
+            return hash;
         }
 
         /// <summary>

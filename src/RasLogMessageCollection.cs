@@ -33,11 +33,11 @@ namespace RobotStudio.Services.RapidSync
 
                 // Buckets by thousands, e.g. highest id 3512 gives 3000, and 999 or any negative
                 // id still gives 1000.
-                if (errnum >= 4000) return 4000;
-                if (errnum >= 3000) return 3000;
-                if (errnum >= 2000) return 2000;
+                if (errnum >= (int)RasLogMessageCategory.FatalError) return (int)RasLogMessageCategory.FatalError;
+                if (errnum >= (int)RasLogMessageCategory.Error) return (int)RasLogMessageCategory.Error;
+                if (errnum >= (int)RasLogMessageCategory.Warning) return (int)RasLogMessageCategory.Warning;
 
-                return 1000;
+                return (int)RasLogMessageCategory.Information;
             }
         }
 
@@ -47,7 +47,7 @@ namespace RobotStudio.Services.RapidSync
         public bool ContainsError
         {
             // Only the 3000 and 4000 categories count as errors; 2000 does not.
-            get { int n = HighestMessageCategory; return (n == 3000 || n==4000); }
+            get { int n = HighestMessageCategory; return (n == (int)RasLogMessageCategory.Error || n == (int)RasLogMessageCategory.FatalError); }
         }
 
 

@@ -236,7 +236,7 @@ namespace RobotStudio.Services.RapidSync
             for (int times = 2*(cols+rows); times>0; times--)
             {
                 RasPathCode prevDir = _mtxPat[row, col]._previous;
-                vecPath.Add(new RasPathElem(row, col, (prevDir == RasPathCode.path_nw) ? true : false));
+                vecPath.Add(new RasPathElem(row, col, prevDir == RasPathCode.path_nw));
                 
                 // A diagonal step decrements both indices, so west and north checks are
                 // independent ifs.

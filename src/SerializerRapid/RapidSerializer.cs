@@ -95,7 +95,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRapid
             string dataType = newSentence.GetDataTypeTokenData();
             // Skips the work when the stored sentence for this URL equals the incoming one, so
             // repeated syncs of unchanged data make no edits.
-            if (module.SyncedData.ContainsKey(url) && newSentence.Equals(module.SyncedData[(string) url]))
+            if (module.SyncedData.ContainsKey(url) && newSentence.Equals(module.SyncedData[url]))
             {
                 // We have inserted this variable before; no need to do it again.
                 return true;
@@ -202,14 +202,14 @@ namespace RobotStudio.Services.RapidSync.SerializerRapid
 
             // The cache key is the old declaration's URL, while the moved declaration is later
             // recorded under its new URL as well.
-            if (module.SyncedData.ContainsKey(oldDecl.Symbol.Url) && newSentence.Equals(module.SyncedData[(string) oldDecl.Symbol.Url]))
+            if (module.SyncedData.ContainsKey(oldDecl.Symbol.Url) && newSentence.Equals(module.SyncedData[oldDecl.Symbol.Url]))
             {
                 // We have dealt with this variable before; no need to do it again.
                 return true;
             }
 
             // Remember this data sentence in order to recognize any changes to it in the future.
-            module.SyncedData[(string) oldDecl.Symbol.Url] = newSentence;
+            module.SyncedData[oldDecl.Symbol.Url] = newSentence;
 
             RapidDomDataDeclaration newDecl = CreateDataDeclarationFromSentence(newSentence);
             if (!String.Equals(oldDecl.Name, newDecl.Name, StringComparison.OrdinalIgnoreCase))
@@ -242,14 +242,14 @@ namespace RobotStudio.Services.RapidSync.SerializerRapid
 
                 // Insert the new declaration
                 RapidUrl newUrl = newData.DataId.ToUrl() + '/' + newDecl.Name;
-                if (currModule.SyncedData.ContainsKey(newUrl) && newSentence.Equals(currModule.SyncedData[(string) newUrl]))
+                if (currModule.SyncedData.ContainsKey(newUrl) && newSentence.Equals(currModule.SyncedData[newUrl]))
                 {
                     // We have inserted this variable before; no need to do it again.
                     return true;
                 }
 
                 currModule.EditTransaction.InsertElementLast(newDecl, currModule.ParseData.DomDocument.Module.DataDeclarations);
-                currModule.SyncedData[(string) newUrl] = newSentence;
+                currModule.SyncedData[newUrl] = newSentence;
             }
             else
             {
