@@ -152,12 +152,12 @@ namespace RobotStudio.Services.RapidSync
             {
                 for (int tar = 0; tar < nTarget; tar++)
                 {
-                    CMtv err;
-                    err.m_mix = mas;
-                    err.m_tix = tar;
+                    CMtv candidate;
+                    candidate.m_mix = mas;
+                    candidate.m_tix = tar;
                     // The matrix is indexed target first, so the indices are swapped here.
-                    err.m_value = mtxSim[tar, mas];
-                    vecMtv.Add(err);
+                    candidate.m_value = mtxSim[tar, mas];
+                    vecMtv.Add(candidate);
                 }
             }
 

@@ -21,7 +21,7 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
         /// Data and instruction series share the same controller, task and path instruction map.
         /// Init throws if the routine cannot be found in the task.
         /// </summary>
-        public virtual RasSeriesContainer SerializePath(RasRoutineId rClause)
+        public virtual RasSeriesContainer SerializePath(RasRoutineId routineId)
         {
             RasRsDataSeries dataSeries = new RasRsDataSeries();
             RasRsInstructionSeries instructionSeries = new RasRsInstructionSeries();
@@ -31,8 +31,8 @@ namespace RobotStudio.Services.RapidSync.SerializerRS
             instructionSeries.Task = _task;
             instructionSeries.PathInstructions = _pathInstructions;
             dataSeries.PathInstructions = _pathInstructions;
-            dataSeries.Init(rClause);
-            instructionSeries.Init(rClause);
+            dataSeries.Init(routineId);
+            instructionSeries.Init(routineId);
 
             return new RasSeriesContainer(dataSeries, instructionSeries);
         }
